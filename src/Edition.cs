@@ -1,0 +1,8 @@
+namespace DsController;
+
+public enum Edition
+{
+    None = 0,
+    Standard = 1,
+    Premium = 2,
+}

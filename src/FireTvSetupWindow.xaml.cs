@@ -1,0 +1,3 @@
+namespace DsController;
+
+public enum SetupPlatform { FireTv, AndroidTv }

@@ -191,7 +191,7 @@ public partial class FireTvSetupWindow : Window
 
     private async Task<string> AdbRun(string args, int timeoutMs = 60000, bool log = true)
     {
-        var (_, o, _) = await Adb.Run(_adb!, args, timeoutMs);
+        var (_, o) = await Adb.Run(_adb!, args, timeoutMs);
         if (log && o.Length > 0) Log("  " + o.Replace("\n", "\n  "));
         return o;
     }
@@ -204,7 +204,7 @@ public partial class FireTvSetupWindow : Window
         Log("Installiere Google Platform Tools per winget …");
         try
         {
-            var (_, o, _) = await Adb.Exec("winget",
+            var (_, o) = await Adb.Exec("winget",
                 "install --id Google.PlatformTools -e --accept-package-agreements --accept-source-agreements",
                 600000);
             Log(o.Length > 1500 ? o[^1500..] : o);

@@ -88,12 +88,12 @@ public class ApiClient
     }
 
     /// <summary>Sendet eine Suchanfrage per UDP-Broadcast und sammelt die Antworten der Geräte ein.</summary>
-    public static async Task<List<DeviceEntry>> Discover()
+    public static async Task<List<DeviceEntry>> Discover(System.Net.IPAddress? address = null)
     {
         var found = new List<DeviceEntry>();
         using var udp = new UdpClient { EnableBroadcast = true };
         var req = Encoding.ASCII.GetBytes("DS_DISCOVER");
-        await udp.SendAsync(req, req.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 8081));
+        await udp.SendAsync(req, req.Length, new System.Net.IPEndPoint(address ?? System.Net.IPAddress.Broadcast, 8081));
         var until = DateTime.UtcNow.AddSeconds(2);
         while (DateTime.UtcNow < until)
         {

@@ -16,7 +16,6 @@ public sealed class Player : IDisposable
     public string Key { get; }
     public string Name { get; }
 
-    readonly bool _discovery;
     readonly HttpListener _http = new();
     readonly UdpClient? _udp;
     readonly CancellationTokenSource _stop = new();
@@ -36,7 +35,6 @@ public sealed class Player : IDisposable
         Port = port;
         Key = key;
         Name = name;
-        _discovery = discovery;
         _http.Prefixes.Add($"http://127.0.0.1:{port}/");
         if (discovery) _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 8081));
     }
@@ -46,7 +44,7 @@ public sealed class Player : IDisposable
         _http.Start();
         _ = Task.Run(Serve);
         _ = Task.Run(Play);
-        if (_discovery) _ = Task.Run(Answer);
+        if (_udp != null) _ = Task.Run(Answer);
     }
 
     public void Dispose()

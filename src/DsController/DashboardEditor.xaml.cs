@@ -405,6 +405,7 @@ public partial class DashboardEditor : Window
     async void Geo_Click(object sender, RoutedEventArgs e)
     {
         if (_sel == null || _sel.Kind != "weather") return;
+        var w = _sel;
         var q = TbGeo.Text.Trim();
         if (q.Length < 2) return;
         TxtGeo.Text = "Suche …";
@@ -420,9 +421,9 @@ public partial class DashboardEditor : Window
                 return;
             }
             var first = results[0];
-            _sel.Lat = Math.Round(first.GetProperty("latitude").GetDouble(), 4);
-            _sel.Lon = Math.Round(first.GetProperty("longitude").GetDouble(), 4);
-            _sel.Text = first.GetProperty("name").GetString();
+            w.Lat = Math.Round(first.GetProperty("latitude").GetDouble(), 4);
+            w.Lon = Math.Round(first.GetProperty("longitude").GetDouble(), 4);
+            w.Text = first.GetProperty("name").GetString();
             RenderAll();
             LoadProps();
         }

@@ -14,7 +14,7 @@ public static class DaysUi
             cb.IsChecked = set.Count == 0 || set.Contains(int.Parse((string)cb.Tag));
     }
     public static List<int> Get(Panel p) => p.Children.OfType<CheckBox>().Where(c => c.IsChecked == true)
-                                             .Select(c => int.Parse((string)c.Tag)).OrderBy(d => (d + 6) % 7).ToList();
+                                             .Select(c => int.Parse((string)c.Tag)).OrderBy(d => d).ToList();
 
     private static readonly Regex Time = new(@"^([01]\d|2[0-3]):[0-5]\d$");
     /// <summary>HH:mm (hours 00–23, minutes 00–59); with allow24 additionally exactly 24:00 (= midnight, for range ends).</summary>

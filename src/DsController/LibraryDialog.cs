@@ -136,7 +136,11 @@ namespace DsController
                 {
                     if (JsonSerializer.Deserialize<Playlist>(File.ReadAllText(file), J.Opt)?.Items == null)
                         throw new Exception("keine Playlist-Datei");
-                    File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)), true);
+                    var target = Path.Combine(Folder, Path.GetFileName(file));
+                    if (File.Exists(target) &&
+                        MessageBox.Show(this, "„" + Path.GetFileNameWithoutExtension(file) + "“ existiert bereits. Überschreiben?", "Import",
+                            MessageBoxButton.YesNo) != MessageBoxResult.Yes) continue;
+                    File.Copy(file, target, true);
                 }
                 catch (Exception ex)
                 {

@@ -163,7 +163,11 @@ public partial class MainWindow : Window
                 }
             }
         }
-        catch { /* kaputte Datei – dann eben leer starten */ }
+        catch
+        {
+            // kaputte Datei – sichern, damit das nächste Speichern sie nicht verliert, dann eben leer starten
+            try { File.Copy(_devFile, _devFile + ".bak", true); } catch { }
+        }
     }
 
     void SaveDevices()

@@ -31,7 +31,7 @@ public static class Sync
                         var dir = Directory.CreateTempSubdirectory("dscontroller").FullName;
                         try
                         {
-                            var file = Path.Combine(dir, m.Name);
+                            var file = Path.Combine(dir, Path.GetFileName(m.Name));
                             await source.Download(m, file);
                             there = await api.Upload(file);
                         }

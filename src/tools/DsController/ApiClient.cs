@@ -101,15 +101,15 @@ public class ApiClient
             if (left <= TimeSpan.Zero) break;
             var recv = udp.ReceiveAsync();
             if (await Task.WhenAny(recv, Task.Delay(left)) != recv) break;
-            var r = recv.Result;
             try
             {
+                var r = recv.Result;
                 using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(r.Buffer));
                 found.Add(new DeviceEntry { Name = doc.RootElement.GetProperty("name").GetString()!,
                     Host = r.RemoteEndPoint.Address.ToString(),
                     Port = doc.RootElement.GetProperty("port").GetInt32() });
             }
-            catch { /* ungültige Antwort → überspringen */ }
+            catch { /* Empfangsfehler oder ungültige Antwort → überspringen */ }
         }
         return found;
     }

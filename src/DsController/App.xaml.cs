@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Runtime.Versioning;
-using Microsoft.Win32;
 
 namespace DsController;
 

@@ -193,7 +193,7 @@ public partial class DashboardEditor : Window
                 ? (w.Kind == "clock" ? "HH:mm" : "dddd, DD.MM.YYYY") : w.Format!, DateTime.Now),
             "ticker" => "⟵ " + w.Text,
             "rss" => "📰 RSS-Nachrichten: " + w.Url,
-            "weather" => ((string.IsNullOrEmpty(w.Text)) ? "" : w.Text + "\n") + "☀ 21 °C  Klar (Beispiel)",
+            "weather" => (string.IsNullOrEmpty(w.Text) ? "" : w.Text + "\n") + "☀ 21 °C  Klar (Beispiel)",
             "countdown" => CountdownText(w),
             _ => w.Kind,
         };
@@ -201,7 +201,7 @@ public partial class DashboardEditor : Window
         return new TextBlock
         {
             Text = content,
-            FontSize = Math.Max(4, CH * (w.Size) / 100.0),
+            FontSize = Math.Max(4, CH * w.Size / 100.0),
             Foreground = B(w.Color, "#FFFFFF"),
             FontWeight = w.Bold ? FontWeights.Bold : FontWeights.Normal,
             TextWrapping = marquee ? TextWrapping.NoWrap : TextWrapping.Wrap,

@@ -91,58 +91,57 @@ public partial class FireTvSetupWindow : Window
     }
 
     /// <summary>Schrittliste als nummerierte Karten erzeugen.</summary>
-    internal static void BuildSteps(
-        System.Windows.Controls.Panel pnlSteps, (string Title, string Text, string? Tip)[] steps)
+    internal static void BuildSteps(Panel pnlSteps, (string Title, string Text, string? Tip)[] steps)
     {
         for (var i = 0; i < steps.Length; i++)
         {
             var (title, text, tip) = steps[i];
-            var num = new System.Windows.Controls.Border
+            var num = new Border
             {
                 Width = 32,
                 Height = 32,
                 CornerRadius = new CornerRadius(16),
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1E, 0x3A, 0x8A)),
+                Background = new SolidColorBrush(Color.FromRgb(0x1E, 0x3A, 0x8A)),
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 0, 12, 0),
                 Child = new TextBlock
                 {
                     Text = (i + 1).ToString(),
-                    Foreground = System.Windows.Media.Brushes.White,
-                    FontWeight = System.Windows.FontWeights.Bold,
+                    Foreground = Brushes.White,
+                    FontWeight = FontWeights.Bold,
                     FontSize = 15,
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                    HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                 },
             };
-            var body = new System.Windows.Controls.StackPanel();
-            body.Children.Add(new System.Windows.Controls.TextBlock
+            var body = new StackPanel();
+            body.Children.Add(new TextBlock
             {
                 Text = title,
                 FontSize = 15,
-                FontWeight = System.Windows.FontWeights.Bold,
+                FontWeight = FontWeights.Bold,
                 Margin = new Thickness(0, 4, 0, 4),
             });
             body.Children.Add(Rich(text));
             if (tip != null)
             {
-                body.Children.Add(new System.Windows.Controls.TextBlock
+                body.Children.Add(new TextBlock
                 {
                     Text = "💡 " + tip,
-                    TextWrapping = System.Windows.TextWrapping.Wrap,
-                    Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x47, 0x55, 0x69)),
+                    TextWrapping = TextWrapping.Wrap,
+                    Foreground = new SolidColorBrush(Color.FromRgb(0x47, 0x55, 0x69)),
                     Margin = new Thickness(0, 6, 0, 0),
-                    FontStyle = System.Windows.FontStyles.Italic,
+                    FontStyle = FontStyles.Italic,
                 });
             }
-            var dock = new System.Windows.Controls.DockPanel();
-            System.Windows.Controls.DockPanel.SetDock(num, System.Windows.Controls.Dock.Left);
+            var dock = new DockPanel();
+            DockPanel.SetDock(num, Dock.Left);
             dock.Children.Add(num);
             dock.Children.Add(body);
-            pnlSteps.Children.Add(new System.Windows.Controls.Border
+            pnlSteps.Children.Add(new Border
             {
-                Background = System.Windows.Media.Brushes.White,
-                BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE2, 0xE8, 0xF0)),
+                Background = Brushes.White,
+                BorderBrush = new SolidColorBrush(Color.FromRgb(0xE2, 0xE8, 0xF0)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(14),
@@ -185,7 +184,7 @@ public partial class FireTvSetupWindow : Window
         TxtAdb.Text = _adb != null
             ? "✔ ADB-Werkzeug gefunden."
             : "Für die Installation wird das kostenlose ADB-Werkzeug von Google benötigt (einmalig, ca. 15 MB).";
-        TxtAdb.Foreground = _adb != null ? System.Windows.Media.Brushes.SeaGreen : System.Windows.Media.Brushes.Black;
+        TxtAdb.Foreground = _adb != null ? Brushes.SeaGreen : Brushes.Black;
         BtnAdb.Visibility = _adb != null ? Visibility.Collapsed : Visibility.Visible;
     }
 
@@ -355,7 +354,7 @@ public partial class FireTvSetupWindow : Window
         try
         {
             using var c = new TcpClient();
-            using var cts = new System.Threading.CancellationTokenSource(3000);
+            using var cts = new CancellationTokenSource(3000);
             await c.ConnectAsync(ip, port, cts.Token);
             return true;
         }

@@ -121,7 +121,7 @@ public partial class WebServerSetupWindow : Window
         }.FirstOrDefault(File.Exists);
 
     /// <summary>Prüft, ob der DS-Server auf diesem PC läuft, und übernimmt dessen Adresse/Schlüssel.</summary>
-    private async System.Threading.Tasks.Task<bool> CheckRunning(bool quiet = false)
+    private async Task<bool> CheckRunning(bool quiet = false)
     {
         try
         {
@@ -168,7 +168,7 @@ public partial class WebServerSetupWindow : Window
 
         for (var i = 0; i < 20; i++)
         {
-            await System.Threading.Tasks.Task.Delay(1000);
+            await Task.Delay(1000);
             if (await CheckRunning())
             {
                 return;

@@ -534,7 +534,7 @@ public partial class MainWindow : Window
             return;
         }
         var opts = TargetOption.Build(_devices, CbDevices.SelectedItem as DeviceEntry)
-                               .Where(o => !o.Label.StartsWith("Aktuelles Gerät")).Cast<object>().ToList();
+                               .Where(o => !o.Label.StartsWith("Aktuelles Gerät")).ToList();
         var pick = PickDialog.Choose(this, "An Gruppe senden", "Diese Playlist senden an:", opts, "Senden",
                                      "Fehlende Medien werden automatisch vom verbundenen Gerät auf die Zielgeräte übertragen.");
         if (pick.ShowDialog() != true || pick.Choice is not TargetOption target || !ConfirmMissing())

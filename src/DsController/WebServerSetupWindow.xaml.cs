@@ -22,7 +22,7 @@ public partial class WebServerSetupWindow : Window
     private string? _name;
     public DeviceEntry? Result { get; private set; }
 
-    private static readonly (string Title, string Text, string? Hint)[] WebSteps =
+    private static readonly (string Title, string Text, string? Tip)[] WebSteps =
     {
         ("Wo läuft der Server?",
          "Der DS-Server ist die Zentrale: Er speichert Playlist und Medien. Er kann auf diesem PC laufen oder auf einem Rechner, der ständig eingeschaltet ist (z. B. Mini-PC oder Server im Netzwerk).",
@@ -44,7 +44,7 @@ public partial class WebServerSetupWindow : Window
          null),
     };
 
-    private static readonly (string Title, string Text, string? Hint)[] WindowsSteps =
+    private static readonly (string Title, string Text, string? Tip)[] WindowsSteps =
     {
         ("Auf dem Anzeige-PC ausführen",
          "Diesen Assistenten auf dem PC öffnen, der am Bildschirm hängt. Dort läuft der DS-Server, und Microsoft Edge zeigt den Player im Vollbild.",
